@@ -1154,8 +1154,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
             if (!deviceManager.IsTwainAvailable)
             {
                 // A 64-bit process may continue without 32-bit TWAIN, because the 64-bit manager
-                // can still supply devices. A 32-bit process has no other option, so it throws
-                // here.
+                // can still supply devices; the unavailable manager is discarded. A 32-bit process
+                // has no other option, so it throws here.
                 if (Environment.Is64BitProcess)
                 {
                     if (!File.Exists(Path.Combine(m_twainServicePath, "VintasoftTwainService.exe")))
@@ -1164,6 +1164,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             "32-bit adapter service not found.");
                     }
                     Logging.WriteWarn("No 32-bit Twain connection available.");
+                    deviceManager.Dispose();
+                    deviceManager = null;
                 }
                 else
                 {
@@ -1172,8 +1174,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 }
             }
 
-            // Stored even when TWAIN is unavailable, so m_deviceManager32 is never null after Init
-            // reaches this point. GenerateDeviceList opens it unconditionally.
+            // Null when 32-bit TWAIN is unavailable in a 64-bit process; GenerateDeviceList then
+            // lists only the 64-bit devices.
             m_deviceManager32 = deviceManager;
 
             // If 64bit process type: Create 64bit version
@@ -1336,28 +1338,31 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 m_deviceManager64.Close();
             }
 
-            m_deviceManager32.Open();
-            if (m_deviceManager32.Devices != null && m_deviceManager32.Devices.Count > 0)
+            if (m_deviceManager32 != null)
             {
-                foreach (Device dev in m_deviceManager32.Devices)
+                m_deviceManager32.Open();
+                if (m_deviceManager32.Devices != null && m_deviceManager32.Devices.Count > 0)
                 {
-                    if (!m_scannerList.ContainsKey(dev.Info.ProductName))
+                    foreach (Device dev in m_deviceManager32.Devices)
                     {
-                        m_scannerList.Add(dev.Info.ProductName, dev);
+                        if (!m_scannerList.ContainsKey(dev.Info.ProductName))
+                        {
+                            m_scannerList.Add(dev.Info.ProductName, dev);
+                        }
+                        else
+                        {
+                            // Same suffix scheme for 32-bit devices, without the "(64bit)" tag. For
+                            // example, "ScanX", "ScanX_1", "ScanX_2". These keys are the names shown
+                            // in DeviceList.
+                            int num = m_scannerList.Count(d => d.Key.StartsWith(dev.Info.ProductName));
+                            m_scannerList.Add(dev.Info.ProductName + "_" + num, dev);
+                        }
+                        Logging.WriteDebug("Device driver found: {0}", dev.Info.ProductName);
+                        PrintDeviceInfo(dev);
                     }
-                    else
-                    {
-                        // Same suffix scheme for 32-bit devices, without the "(64bit)" tag. For
-                        // example, "ScanX", "ScanX_1", "ScanX_2". These keys are the names shown
-                        // in DeviceList.
-                        int num = m_scannerList.Count(d => d.Key.StartsWith(dev.Info.ProductName));
-                        m_scannerList.Add(dev.Info.ProductName + "_" + num, dev);
-                    }
-                    Logging.WriteDebug("Device driver found: {0}", dev.Info.ProductName);
-                    PrintDeviceInfo(dev);
                 }
+                m_deviceManager32.Close();
             }
-            m_deviceManager32.Close();
 
             Logging.WriteDebug("Scanner list created.");
         }
@@ -1401,7 +1406,10 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         /// </summary>
         /// <param name="notificationHandler">Handler which handles the events.</param>
         /// <param name="scannerName">The scanner to use.</param>
-        /// <param name="settings">Settings to use. If null, <see cref="CurrentSettings"/> will be used.</param>
+        /// <param name="settings">
+        /// Settings to use. If null, <see cref="CurrentSettings"/> will be used, or the scanner's
+        /// default settings if there are none.
+        /// </param>
         /// <exception cref="ArgumentNullException">If scanner name is null or empty.</exception>
         /// <exception cref="InvalidOperationException">
         /// Manager hasn't been initialized or device is currently in use.
@@ -1439,6 +1447,10 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 if (settings != null)
                 {
                     CurrentSettings = settings;
+                }
+                else if (CurrentSettings == null)
+                {
+                    CurrentSettings = GetDefaultSettings(scannerName);
                 }
 
                 // When the driver GUI is used, the driver applies its own settings; otherwise
@@ -1547,6 +1559,11 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     // Drops all subscribers, not only this handler.
                     ImageNotificationEvent = null;
                     UnsubscribeFromDeviceEvents(selected);
+                    if (selected.State != DeviceState.Closed)
+                    {
+                        selected.Close();
+                    }
+                    m_currentDevice = null;
                     return false;
                 }
             }
