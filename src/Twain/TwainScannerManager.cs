@@ -43,8 +43,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         private Dictionary<string, TwainScannerSettings> m_scannerDefaults;
         private DeviceManager m_deviceManager32;
         private DeviceManager m_deviceManager64;
-        private Dictionary<string, Device> m_scannerList;
-        private Dictionary<string, Device> m_scannerListx64;
+        private Dictionary<string, Device> m_scannerList32;
+        private Dictionary<string, Device> m_scannerList64;
         /// <summary>
         /// Value written to the blank-page-discard capability to turn discarding off.
         /// </summary>
@@ -165,7 +165,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         ///  or {device name}_{number} (if devices share the same name)
         /// </remarks>
         public ICollection<string> DeviceList =>
-            m_scannerList?.Keys.Concat(m_scannerListx64?.Keys).ToList() ??
+            m_scannerList32?.Keys.Concat(m_scannerList64?.Keys).ToList() ??
             new List<string>();
 
 
@@ -1112,46 +1112,46 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
             }
 
             // Create DeviceManager according to available initParams
-            DeviceManager deviceManager = null;
-            DeviceManager deviceManager2 = null;
+            DeviceManager deviceManager32 = null;
+            DeviceManager deviceManager64 = null;
 
             LanguageType lang = GetLanguageType(m_culture ?? m_defaultCulture);
             CountryCode country = GetCountryCode(m_culture ?? m_defaultCulture);
 
             if (windowHandle.HasValue)
             {
-                deviceManager = new DeviceManager(windowHandle.Value, country, lang);
+                deviceManager32 = new DeviceManager(windowHandle.Value, country, lang);
             }
             else if (window != null)
             {
-                deviceManager = new DeviceManager(window, country, lang);
+                deviceManager32 = new DeviceManager(window, country, lang);
             }
             else
             {
                 throw new ArgumentException(tr._("Kein Fensterverweis übergeben."));
             }
 
-            deviceManager.TwainDllPath = m_twainDsmPath32;
-            Logging.WriteDebug("Twain path (x86): {0}", deviceManager.TwainDllPath);
-            deviceManager.VintasoftTwainServiceExePath = m_twainServicePath;
-            Logging.WriteDebug("Twain service path (Exe, x86): {0}", deviceManager.VintasoftTwainServiceExePath);
-            deviceManager.VintasoftTwainServiceDataPath = m_twainDataPath;
-            Logging.WriteDebug("Twain service path (Data, x86): {0}", deviceManager.VintasoftTwainServiceDataPath);
+            deviceManager32.TwainDllPath = m_twainDsmPath32;
+            Logging.WriteDebug("Twain path (x86): {0}", deviceManager32.TwainDllPath);
+            deviceManager32.VintasoftTwainServiceExePath = m_twainServicePath;
+            Logging.WriteDebug("Twain service path (Exe, x86): {0}", deviceManager32.VintasoftTwainServiceExePath);
+            deviceManager32.VintasoftTwainServiceDataPath = m_twainDataPath;
+            Logging.WriteDebug("Twain service path (Data, x86): {0}", deviceManager32.VintasoftTwainServiceDataPath);
 
             // The first manager is always bound to 32-bit devices. In a 64-bit process these are
             // reached through the adapter service configured above.
-            if (!deviceManager.Are32BitDevicesUsed)
+            if (!deviceManager32.Are32BitDevicesUsed)
             {
-                deviceManager.Use32BitDevices();
+                deviceManager32.Use32BitDevices();
             }
             // TWAIN 2 is tried first and the 1.x mode is used only when TWAIN 2 is unavailable.
             // SetDevice later reads this flag to decide whether PageAutoSize may be used.
-            deviceManager.IsTwain2Compatible = true;
-            if (!deviceManager.IsTwainAvailable)
+            deviceManager32.IsTwain2Compatible = true;
+            if (!deviceManager32.IsTwainAvailable)
             {
-                deviceManager.IsTwain2Compatible = false;
+                deviceManager32.IsTwain2Compatible = false;
             }
-            if (!deviceManager.IsTwainAvailable)
+            if (!deviceManager32.IsTwainAvailable)
             {
                 // A 64-bit process may continue without 32-bit TWAIN, because the 64-bit manager
                 // can still supply devices; the unavailable manager is discarded. A 32-bit process
@@ -1164,8 +1164,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             "32-bit adapter service not found.");
                     }
                     Logging.WriteWarn("No 32-bit Twain connection available.");
-                    deviceManager.Dispose();
-                    deviceManager = null;
+                    deviceManager32.Dispose();
+                    deviceManager32 = null;
                 }
                 else
                 {
@@ -1176,7 +1176,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Null when 32-bit TWAIN is unavailable in a 64-bit process; GenerateDeviceList then
             // lists only the 64-bit devices.
-            m_deviceManager32 = deviceManager;
+            m_deviceManager32 = deviceManager32;
 
             // If 64bit process type: Create 64bit version
             if (Environment.Is64BitProcess)
@@ -1184,38 +1184,38 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 Logging.WriteDebug("64bit process found.");
                 if (windowHandle.HasValue)
                 {
-                    deviceManager2 = new DeviceManager(windowHandle.Value, country, lang);
+                    deviceManager64 = new DeviceManager(windowHandle.Value, country, lang);
                 }
                 else if (window != null)
                 {
-                    deviceManager2 = new DeviceManager(window, country, lang);
+                    deviceManager64 = new DeviceManager(window, country, lang);
                 }
 
-                deviceManager2.TwainDllPath = m_twainDsmPath64;
-                Logging.WriteDebug("Twain path (x64): {0}", deviceManager2.TwainDllPath);
-                deviceManager2.VintasoftTwainServiceExePath = m_twainServicePath;
-                Logging.WriteDebug("Twain service path (Exe, x64): {0}", deviceManager2.VintasoftTwainServiceExePath);
-                deviceManager2.VintasoftTwainServiceDataPath = m_twainDataPath;
-                Logging.WriteDebug("Twain service path (Data, x64): {0}", deviceManager2.VintasoftTwainServiceDataPath);
+                deviceManager64.TwainDllPath = m_twainDsmPath64;
+                Logging.WriteDebug("Twain path (x64): {0}", deviceManager64.TwainDllPath);
+                deviceManager64.VintasoftTwainServiceExePath = m_twainServicePath;
+                Logging.WriteDebug("Twain service path (Exe, x64): {0}", deviceManager64.VintasoftTwainServiceExePath);
+                deviceManager64.VintasoftTwainServiceDataPath = m_twainDataPath;
+                Logging.WriteDebug("Twain service path (Data, x64): {0}", deviceManager64.VintasoftTwainServiceDataPath);
 
-                deviceManager2.IsTwain2Compatible = true;
+                deviceManager64.IsTwain2Compatible = true;
 
                 // Switches this manager to 64-bit devices; it is discarded below if TWAIN is
                 // unavailable for them.
-                if (deviceManager2.Are32BitDevicesUsed)
+                if (deviceManager64.Are32BitDevicesUsed)
                 {
-                    deviceManager2.Use64BitDevices();
+                    deviceManager64.Use64BitDevices();
                 }
 
-                if (!deviceManager2.IsTwainAvailable)
+                if (!deviceManager64.IsTwainAvailable)
                 {
                     Logging.WriteWarn("No 64-bit Twain connection available.");
-                    deviceManager2.Dispose();
-                    deviceManager2 = null;
+                    deviceManager64.Dispose();
+                    deviceManager64 = null;
                 }
                 else
                 {
-                    m_deviceManager64 = deviceManager2;
+                    m_deviceManager64 = deviceManager64;
                 }
             }
 
@@ -1238,7 +1238,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Without any device, Init returns normally and IsInitialized stays false; no
             // exception is thrown.
-            if (m_scannerList?.Any() != true && m_scannerListx64?.Any() != true)
+            if (m_scannerList32?.Any() != true && m_scannerList64?.Any() != true)
             {
                 Logging.WriteError("No compatible devices found.");
                 return;
@@ -1257,9 +1257,9 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Devices from an earlier enumeration are disposed before the lists are rebuilt. A
             // failure on one device is logged and does not stop the others from being disposed.
-            if (m_scannerList != null)
+            if (m_scannerList32 != null)
             {
-                foreach (var d in m_scannerList)
+                foreach (var d in m_scannerList32)
                 {
                     try
                     {
@@ -1271,11 +1271,11 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     }
                 }
             }
-            m_scannerList = new Dictionary<string, Device>();
+            m_scannerList32 = new Dictionary<string, Device>();
 
-            if (m_scannerListx64 != null)
+            if (m_scannerList64 != null)
             {
-                foreach (var d in m_scannerListx64)
+                foreach (var d in m_scannerList64)
                 {
                     try
                     {
@@ -1287,7 +1287,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     }
                 }
             }
-            m_scannerListx64 = new Dictionary<string, Device>();
+            m_scannerList64 = new Dictionary<string, Device>();
 
             // Both managers are closed before enumeration so that each Open below starts from the
             // Initial state.
@@ -1318,9 +1318,9 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                         // collide with the 32-bit list. Is32Bit relies on the two dictionaries
                         // having distinct keys.
                         string deviceName = dev.Info.ProductName + " (64bit)";
-                        if (!m_scannerListx64.ContainsKey(deviceName))
+                        if (!m_scannerList64.ContainsKey(deviceName))
                         {
-                            m_scannerListx64.Add(deviceName, dev);
+                            m_scannerList64.Add(deviceName, dev);
                         }
                         else
                         {
@@ -1328,8 +1328,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             // keys already starting with that name. For example, a second "ScanX
                             // (64bit)" becomes "ScanX_1 (64bit)", and a third becomes "ScanX_2
                             // (64bit)".
-                            int num = m_scannerListx64.Count(d => d.Key.StartsWith(dev.Info.ProductName));
-                            m_scannerListx64.Add(dev.Info.ProductName + "_" + num + " (64bit)", dev);
+                            int num = m_scannerList64.Count(d => d.Key.StartsWith(dev.Info.ProductName));
+                            m_scannerList64.Add(dev.Info.ProductName + "_" + num + " (64bit)", dev);
                         }
                         Logging.WriteDebug("Device driver found: {0}", deviceName);
                         PrintDeviceInfo(dev);
@@ -1345,17 +1345,17 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 {
                     foreach (Device dev in m_deviceManager32.Devices)
                     {
-                        if (!m_scannerList.ContainsKey(dev.Info.ProductName))
+                        if (!m_scannerList32.ContainsKey(dev.Info.ProductName))
                         {
-                            m_scannerList.Add(dev.Info.ProductName, dev);
+                            m_scannerList32.Add(dev.Info.ProductName, dev);
                         }
                         else
                         {
                             // Same suffix scheme for 32-bit devices, without the "(64bit)" tag. For
                             // example, "ScanX", "ScanX_1", "ScanX_2". These keys are the names shown
                             // in DeviceList.
-                            int num = m_scannerList.Count(d => d.Key.StartsWith(dev.Info.ProductName));
-                            m_scannerList.Add(dev.Info.ProductName + "_" + num, dev);
+                            int num = m_scannerList32.Count(d => d.Key.StartsWith(dev.Info.ProductName));
+                            m_scannerList32.Add(dev.Info.ProductName + "_" + num, dev);
                         }
                         Logging.WriteDebug("Device driver found: {0}", dev.Info.ProductName);
                         PrintDeviceInfo(dev);
@@ -1989,8 +1989,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         {
             // The key decides the bitness. A name found in neither list throws, so any caller that
             // goes through GetDeviceManager(string) fails for unknown names.
-            if (m_scannerList?.ContainsKey(scannerName) == true) return true;
-            else if (m_scannerListx64?.ContainsKey(scannerName) == true) return false;
+            if (m_scannerList32?.ContainsKey(scannerName) == true) return true;
+            else if (m_scannerList64?.ContainsKey(scannerName) == true) return false;
             throw new ArgumentException(tr._("Scanner nicht registriert."));
         }
 
@@ -2006,7 +2006,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Only one manager is open at a time: the manager of the other bitness is closed
             // before this one is opened and its device is returned.
-            if (m_scannerList.ContainsKey(scanner))
+            if (m_scannerList32.ContainsKey(scanner))
             {
                 // Close x64 and open x32
                 if (m_deviceManager64 != null && m_deviceManager64.State != DeviceManagerState.Initial)
@@ -2018,9 +2018,9 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     m_deviceManager32.Open();
                 }
                 // Get x32 device
-                return m_scannerList[scanner];
+                return m_scannerList32[scanner];
             }
-            else if (m_scannerListx64.ContainsKey(scanner))
+            else if (m_scannerList64.ContainsKey(scanner))
             {
                 // Close x32 and open x64
                 if (m_deviceManager32 != null && m_deviceManager32.State != DeviceManagerState.Initial)
@@ -2032,7 +2032,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     m_deviceManager64.Open();
                 }
                 // Get x64 device
-                return m_scannerListx64[scanner];
+                return m_scannerList64[scanner];
             }
 
             // No match
@@ -2872,17 +2872,17 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
                     // Devices and managers are only scheduled for disposal here. Init later waits
                     // for these disposals to finish before creating new managers.
-                    if (m_scannerList?.Values?.Any() == true)
+                    if (m_scannerList32?.Values?.Any() == true)
                     {
-                        foreach (Device d in m_scannerList.Values.ToArray())
+                        foreach (Device d in m_scannerList32.Values.ToArray())
                         {
                             TwainDisposalContainer.Instance.ScheduleDisposal(
                                 TwainDisposableFactory.GetDisposeWrapper(d));
                         }
                     }
-                    if (m_scannerListx64?.Values?.Any() == true)
+                    if (m_scannerList64?.Values?.Any() == true)
                     {
-                        foreach (Device d in m_scannerListx64.Values.ToArray())
+                        foreach (Device d in m_scannerList64.Values.ToArray())
                         {
                             TwainDisposalContainer.Instance.ScheduleDisposal(
                                 TwainDisposableFactory.GetDisposeWrapper(d));
