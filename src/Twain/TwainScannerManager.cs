@@ -474,10 +474,10 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 DeviceCapability capabilityXResolution = currentDevice.Capabilities.Find(DeviceCapabilityId.IXResolution);
                 DeviceCapability capabilityYResolution = currentDevice.Capabilities.Find(DeviceCapabilityId.IYResolution);
 
-                bool rangeIsAvailable1 = false;
-                bool rangeIsAvailable2 = false;
-                Range<float> xResolutions = GetCapabilityAsRange(capabilityXResolution, out rangeIsAvailable1);
-                Range<float> yResolutions = GetCapabilityAsRange(capabilityYResolution, out rangeIsAvailable2);
+                bool xRangeIsAvailable = false;
+                bool yRangeIsAvailable = false;
+                Range<float> xResolutions = GetCapabilityAsRange(capabilityXResolution, out xRangeIsAvailable);
+                Range<float> yResolutions = GetCapabilityAsRange(capabilityYResolution, out yRangeIsAvailable);
 
                 float[] availableDpiSettingsX = Array.Empty<float>();
                 float[] availableDpiSettingsY = Array.Empty<float>();
@@ -485,7 +485,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
                 // The range form is used only when both axes give a valid range. Otherwise both
                 // axes are read as value lists.
-                bool bothRangesAvailable = rangeIsAvailable1 && rangeIsAvailable2;
+                bool bothRangesAvailable = xRangeIsAvailable && yRangeIsAvailable;
 
                 if (bothRangesAvailable)
                 {
@@ -497,18 +497,18 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     Logging.WriteDebug("Minimum {0}, Maximum {1}, Step {2}",
                         yResolutions.MinValue, yResolutions.MaxValue, yResolutions.StepSize);
 
-                    List<Resolution> areas = new List<Resolution>();
+                    List<Resolution> commonResolutions = new List<Resolution>();
                     // Only the predefined resolutions that both axes contain are offered, and
                     // always with equal horizontal and vertical values.
                     foreach (float predefinedSetting in TwainScannerSettings.SupportedDPI)
                     {
                         if (xResolutions.Contains(predefinedSetting) && yResolutions.Contains(predefinedSetting))
                         {
-                            areas.Add(new Resolution(predefinedSetting, predefinedSetting,
+                            commonResolutions.Add(new Resolution(predefinedSetting, predefinedSetting,
                                 Vintasoft.WpfTwain.UnitOfMeasure.Inch));
                         }
                     }
-                    availableDpiSettings = areas.ToArray();
+                    availableDpiSettings = commonResolutions.ToArray();
                 }
                 else
                 {
@@ -2116,9 +2116,9 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Options exist only after GetScannerCapabilities or GetDefaultSettings has been
             // called for this device; without them, settings cannot be applied.
-            TwainScannerOptions deviceSettings
+            TwainScannerOptions deviceOptions
                 = m_scannerOptions.ContainsKey(device) ? m_scannerOptions[device] : null;
-            if (deviceSettings == null)
+            if (deviceOptions == null)
             {
                 throw new Exception(tr._(
                     "Geräteeinstellungen konnten nicht übernommen werden: " +
@@ -2223,11 +2223,11 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 Logging.WriteException(ex);
             }
 
-            string resultNameAutoBorder = "N/A";
+            string resultNamePageAutoSize = "N/A";
             string resultNameAutoSize = "N/A";
             try
             {
-                resultNameAutoBorder = Enum.GetName(typeof(PageAutoSize), selected.PageAutoSize);
+                resultNamePageAutoSize = Enum.GetName(typeof(PageAutoSize), selected.PageAutoSize);
             }
             catch { }
             try
@@ -2256,7 +2256,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
             }
             catch { }
 
-            Logging.WriteDebug("PageAutoSize: {0}/{1} (raw)", resultNameAutoBorder, resultNameAutoSize);
+            Logging.WriteDebug("PageAutoSize: {0}/{1} (raw)", resultNamePageAutoSize, resultNameAutoSize);
             Logging.WriteDebug("Current page size: {0}", selected.PageSize);
             #endregion Page size
 
@@ -2499,12 +2499,12 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // Resolution
             Vintasoft.WpfTwain.Resolution dpiSetting = settings.Twain_DpiSetting;
-            if (dpiSetting != null && deviceSettings.Twain_AvailableDpi != null)
+            if (dpiSetting != null && deviceOptions.Twain_AvailableDpi != null)
             {
                 Logging.WriteDebug("Selected DPI setting: {0}", dpiSetting);
                 // Only resolutions found while reading the device are applied. Anything else falls
                 // back to the lowest available resolution, and then to the device default.
-                if (deviceSettings.Twain_AvailableDpi.Contains(dpiSetting))
+                if (deviceOptions.Twain_AvailableDpi.Contains(dpiSetting))
                 {
                     try
                     {
@@ -2530,13 +2530,13 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 {
                     Logging.WriteDebug("No DPI setting selected.");
                 }
-                if (deviceSettings.Twain_AvailableDpi?.Any() == true)
+                if (deviceOptions.Twain_AvailableDpi?.Any() == true)
                 {
                     Logging.WriteDebug("Fallback: Setting lowest compatible resolution.");
                     try
                     {
                         // AvailableDpi is ordered ascendingly, first is lowest.
-                        selected.Resolution = deviceSettings.Twain_AvailableDpi.First();
+                        selected.Resolution = deviceOptions.Twain_AvailableDpi.First();
                         dpiSet = true;
                     }
                     catch (Exception ex)
@@ -2596,7 +2596,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 Logging.WriteDebug("Selected color setting: {0}",
                     pxt.GetValueOrDefault().ToString());
                 // Check if supported
-                if (deviceSettings.Twain_AvailableColorTypes?.Contains(pxt.Value) == true)
+                if (deviceOptions.Twain_AvailableColorTypes?.Contains(pxt.Value) == true)
                 {
                     try
                     {
@@ -2623,11 +2623,11 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // An unsupported or failed colour request keeps the current colour if the device lists
             // it; otherwise the first listed colour is used.
-            if (!colorSet && deviceSettings.Twain_AvailableColorTypes?.Any() == true)
+            if (!colorSet && deviceOptions.Twain_AvailableColorTypes?.Any() == true)
             {
                 try
                 {
-                    if (deviceSettings.Twain_AvailableColorTypes.Contains(selected.PixelType))
+                    if (deviceOptions.Twain_AvailableColorTypes.Contains(selected.PixelType))
                     {
                         Logging.WriteDebug("Fallback: Keeping current color {0}.",
                             selected.PixelType.ToString());
@@ -2636,7 +2636,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     else
                     {
                         Logging.WriteDebug("Fallback: Setting first compatible color.");
-                        selected.PixelType = deviceSettings.Twain_AvailableColorTypes.First();
+                        selected.PixelType = deviceOptions.Twain_AvailableColorTypes.First();
                         colorSet = true;
                     }
                 }
@@ -2678,13 +2678,13 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     try
                     {
                         Logging.WriteDebug("Selected value: {0}", settings.Twain_Threshold);
-                        if (deviceSettings == null ||
-                            deviceSettings.Twain_ThresholdValues?.Any() != true)
+                        if (deviceOptions == null ||
+                            deviceOptions.Twain_ThresholdValues?.Any() != true)
                         {
                             Logging.WriteDebug("Scanner does not support threshold.");
                         }
-                        else if (settings.Twain_Threshold < deviceSettings.Twain_ThresholdSpectrum.Item1 ||
-                            settings.Twain_Threshold > deviceSettings.Twain_ThresholdSpectrum.Item2)
+                        else if (settings.Twain_Threshold < deviceOptions.Twain_ThresholdSpectrum.Item1 ||
+                            settings.Twain_Threshold > deviceOptions.Twain_ThresholdSpectrum.Item2)
                         {
                             Logging.WriteDebug("Selected threshold value is out of bounds.");
                         }
@@ -2697,13 +2697,13 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             // The bounds check above keeps the request within the spectrum before
                             // this loop runs.
                             int index = 0;
-                            while (deviceSettings.Twain_ThresholdValues[index] < settings.Twain_Threshold &&
-                                index < deviceSettings.Twain_ThresholdValues.Length)
+                            while (deviceOptions.Twain_ThresholdValues[index] < settings.Twain_Threshold &&
+                                index < deviceOptions.Twain_ThresholdValues.Length)
                             {
                                 ++index;
                             };
                             selected.BitDepthReductionMode = BitDepthReductionMode.Threshold;
-                            selected.Threshold = deviceSettings.Twain_ThresholdValues[index];
+                            selected.Threshold = deviceOptions.Twain_ThresholdValues[index];
                             Logging.WriteDebug("Current threshold: {0}", selected.Threshold);
                         }
                     }
@@ -2731,7 +2731,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 // For black-and-white scans, brightness is used only when the device offers no
                 // threshold values.
                 if (actualPixelType != PixelType.BlackWhite ||
-                    deviceSettings.Twain_ThresholdValues?.Any() != true)
+                    deviceOptions.Twain_ThresholdValues?.Any() != true)
                 {
                     if (actualPixelType == PixelType.BlackWhite)
                         Logging.WriteDebug("Fallback: Setting brightness...");
@@ -2739,13 +2739,13 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     try
                     {
                         Logging.WriteDebug("Selected value: {0}", settings.Twain_Brightness);
-                        if (deviceSettings == null ||
-                            deviceSettings.Twain_BrightnessValues?.Any() != true)
+                        if (deviceOptions == null ||
+                            deviceOptions.Twain_BrightnessValues?.Any() != true)
                         {
                             Logging.WriteDebug("Scanner does not support brightness.");
                         }
-                        else if (settings.Twain_Brightness < deviceSettings.Twain_BrightnessSpectrum.Item1 ||
-                            settings.Twain_Brightness > deviceSettings.Twain_BrightnessSpectrum.Item2)
+                        else if (settings.Twain_Brightness < deviceOptions.Twain_BrightnessSpectrum.Item1 ||
+                            settings.Twain_Brightness > deviceOptions.Twain_BrightnessSpectrum.Item2)
                         {
                             Logging.WriteDebug("Selected brightness value is out of bounds.");
                         }
@@ -2755,12 +2755,12 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             // listed. For example, with values {-1000, -500, 0, 500, 1000} and a
                             // request of 200, the device receives 500.
                             int index = 0;
-                            while (deviceSettings.Twain_BrightnessValues[index] < settings.Twain_Brightness &&
-                                index < deviceSettings.Twain_BrightnessValues.Length)
+                            while (deviceOptions.Twain_BrightnessValues[index] < settings.Twain_Brightness &&
+                                index < deviceOptions.Twain_BrightnessValues.Length)
                             {
                                 ++index;
                             }
-                            selected.Brightness = deviceSettings.Twain_BrightnessValues[index];
+                            selected.Brightness = deviceOptions.Twain_BrightnessValues[index];
                             Logging.WriteDebug("Current brightness: {0}", selected.Brightness);
                         }
                     }
@@ -2792,13 +2792,13 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     try
                     {
                         Logging.WriteDebug("Selected value: {0}", settings.Twain_Contrast);
-                        if (deviceSettings == null ||
-                            deviceSettings.Twain_ContrastValues?.Any() != true)
+                        if (deviceOptions == null ||
+                            deviceOptions.Twain_ContrastValues?.Any() != true)
                         {
                             Logging.WriteDebug("Scanner does not support contrast.");
                         }
-                        else if (settings.Twain_Contrast < deviceSettings.Twain_ContrastSpectrum.Item1 ||
-                            settings.Twain_Contrast > deviceSettings.Twain_ContrastSpectrum.Item2)
+                        else if (settings.Twain_Contrast < deviceOptions.Twain_ContrastSpectrum.Item1 ||
+                            settings.Twain_Contrast > deviceOptions.Twain_ContrastSpectrum.Item2)
                         {
                             Logging.WriteDebug("Selected contrast value is out of bounds.");
                         }
@@ -2807,12 +2807,12 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             // Rounds the requested contrast up to the nearest value the device
                             // listed, the same way as brightness and threshold.
                             int index = 0;
-                            while (deviceSettings.Twain_ContrastValues[index] < settings.Twain_Contrast &&
-                                index < deviceSettings.Twain_ContrastValues.Length)
+                            while (deviceOptions.Twain_ContrastValues[index] < settings.Twain_Contrast &&
+                                index < deviceOptions.Twain_ContrastValues.Length)
                             {
                                 ++index;
                             }
-                            selected.Contrast = deviceSettings.Twain_ContrastValues[index];
+                            selected.Contrast = deviceOptions.Twain_ContrastValues[index];
                             Logging.WriteDebug("Current contrast: {0}", selected.Contrast);
                         }
                     }
