@@ -70,7 +70,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         /// <summary>
         /// Whether the scan has been cancelled.
         /// </summary>
-        private bool ScanCancelled;
+        private bool m_scanCancelled;
 
         /// <summary>
         /// Whether the manager has been disposed.
@@ -1430,7 +1430,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             // The cancel flag is reset for each scan. CancelScan may set it while the scan is
             // being prepared, and the check before Acquire then skips the scan.
-            ScanCancelled = false;
+            m_scanCancelled = false;
             Device selected = GetScanner(scannerName);
             // A device that is already transferring cannot start a second scan.
             if (selected.State == DeviceState.TransferReady || selected.State == DeviceState.Transferring)
@@ -1477,10 +1477,10 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 SubscribeToDeviceEvents(selected);
 
                 // Determine native transfer mode
-                bool? NativeTransferMode = CurrentSettings.NativeTransferMode;
+                bool? nativeTransferMode = CurrentSettings.NativeTransferMode;
                 // The transfer mode chosen in the settings always wins. Automatic detection runs
                 // only when the setting is null.
-                if (NativeTransferMode == null)
+                if (nativeTransferMode == null)
                 {
                     string manufacturer = selected.Info?.Manufacturer?.ToLower();
                     if (manufacturer?.Contains("kyocera") == true)
@@ -1491,7 +1491,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                         // forced.
                         if (version.Major == 3)
                         {
-                            NativeTransferMode = true;
+                            nativeTransferMode = true;
                         }
                     }
                 }
@@ -1501,7 +1501,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 // Memory transfer is preferred whenever the device offers it and native transfer
                 // is not required.
                 if (selected.GetSupportedTransferModes()?.Contains(TransferMode.Memory) == true &&
-                            NativeTransferMode != true)
+                            nativeTransferMode != true)
                 {
                     Logging.WriteDebug("Memory.");
                     selected.TransferMode = TransferMode.Memory;
@@ -1544,7 +1544,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 ImageNotificationEvent += notificationHandler;
 
                 Logging.WriteDebug("Device state: {0}", selected.State.ToString());
-                if (!ScanCancelled)
+                if (!m_scanCancelled)
                 {
                     Logging.WriteInfo("Starting scan.");
                     Logging.WriteDebug("State before transfer: {0}", selected.State.ToString());
@@ -1641,7 +1641,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 Logging.WriteDebug("Device state: {0}", m_currentDevice.State.ToString());
                 // The flag also covers the window before Acquire, and ImageAcquiring cancels pages
                 // while it is set.
-                ScanCancelled = true;
+                m_scanCancelled = true;
                 try
                 {
                     m_currentDevice.CancelTransfer();
@@ -1667,7 +1667,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         {
             Logging.WriteDebug("Event: ImageAcquiring.");
             Logging.WriteDebug("Format: {0}", e.FileFormat.ToString());
-            if (ScanCancelled)
+            if (m_scanCancelled)
             {
                 Logging.WriteDebug("Sending cancel request.");
                 // Stop acquisition
@@ -2398,10 +2398,10 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
 
             #region Duplex
             // Duplex parameters
-            bool UseDuplex = settings.UseDuplexScanning;
-            Logging.WriteDebug("Duplex setting: {0}", UseDuplex);
+            bool useDuplex = settings.UseDuplexScanning;
+            Logging.WriteDebug("Duplex setting: {0}", useDuplex);
             // Duplex is skipped when no page source was set.
-            if (UseDuplex && !pageSourceSet)
+            if (useDuplex && !pageSourceSet)
             {
                 Logging.WriteInfo("Unable to apply duplex setting: Page source not set.");
             }
@@ -2413,9 +2413,9 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     if (selected.HasFeeder && selected.DocumentFeeder.Enabled)
                     {
                         // Skip setting DuplexMode - not compatible with some drivers
-                        if (!UseDuplex || selected.DocumentFeeder.DuplexMode != DuplexMode.NotSupported)
+                        if (!useDuplex || selected.DocumentFeeder.DuplexMode != DuplexMode.NotSupported)
                         {
-                            selected.DocumentFeeder.DuplexEnabled = UseDuplex;
+                            selected.DocumentFeeder.DuplexEnabled = useDuplex;
                             duplexSet = true;
                             Logging.WriteDebug("Duplex mode enabled: {0}", selected.DocumentFeeder.DuplexEnabled);
                         }
@@ -2444,7 +2444,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                             var duplexEnable = selected.Capabilities.Find(DeviceCapabilityId.DuplexEnabled);
                             if (duplexEnable != null)
                             {
-                                duplexEnable.SetValue(UseDuplex);
+                                duplexEnable.SetValue(useDuplex);
                                 Logging.WriteDebug("Duplex mode enabled: {0}", duplexEnable.GetCurrentValue().GetAsBool());
                             }
                             else
@@ -2471,14 +2471,14 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
             // Blank filter
             try
             {
-                bool FilterBlankPages = settings.FilterEmptyPages;
-                Logging.WriteDebug("Filter blank pages: {0}", FilterBlankPages);
+                bool filterBlankPages = settings.FilterEmptyPages;
+                Logging.WriteDebug("Filter blank pages: {0}", filterBlankPages);
                 DeviceCapability c = selected.Capabilities.Find(DeviceCapabilityId.IAutoDiscardBlankPages);
                 // Only written when the capability can be set. Otherwise the software filter
                 // applied to acquired images handles blank pages.
                 if (c != null && c.UsageMode.HasFlag((Vintasoft.WpfTwain.DeviceCapabilityUsageMode.Set)))
                 {
-                    c.SetValue(FilterBlankPages ? TWBP_AUTO : TWBP_DISABLE);
+                    c.SetValue(filterBlankPages ? TWBP_AUTO : TWBP_DISABLE);
                 }
                 else
                 {
