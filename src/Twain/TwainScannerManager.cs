@@ -474,10 +474,8 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 DeviceCapability capabilityXResolution = currentDevice.Capabilities.Find(DeviceCapabilityId.IXResolution);
                 DeviceCapability capabilityYResolution = currentDevice.Capabilities.Find(DeviceCapabilityId.IYResolution);
 
-                bool xRangeIsAvailable = false;
-                bool yRangeIsAvailable = false;
-                Range<float> xResolutions = GetCapabilityAsRange(capabilityXResolution, out xRangeIsAvailable);
-                Range<float> yResolutions = GetCapabilityAsRange(capabilityYResolution, out yRangeIsAvailable);
+                Range<float> xResolutions = GetCapabilityAsRange(capabilityXResolution, out bool xRangeIsAvailable);
+                Range<float> yResolutions = GetCapabilityAsRange(capabilityYResolution, out bool yRangeIsAvailable);
 
                 float[] availableDpiSettingsX = Array.Empty<float>();
                 float[] availableDpiSettingsY = Array.Empty<float>();
@@ -881,18 +879,15 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                     convertSucceeded = false;
                     return availableRange;
                 }
-                float minimum = float.NaN;
-                float maximum = float.NaN;
-                float step = float.NaN;
                 availableRange = container.GetAsRangeOfFloatValues();
-                minimum = availableRange.MinValue;
-                maximum = availableRange.MaxValue;
-                step = availableRange.StepSize;
-                bool convertSucceeded_ = true;
+                float minimum = availableRange.MinValue;
+                float maximum = availableRange.MaxValue;
+                float step = availableRange.StepSize;
+                convertSucceeded = true;
                 if (float.IsNaN(minimum))
                 {
                     Logging.WriteDebug("Invalid value for lower bound.");
-                    convertSucceeded_ = false;
+                    convertSucceeded = false;
                 }
                 else
                 {
@@ -901,7 +896,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 if (float.IsNaN(maximum))
                 {
                     Logging.WriteDebug("Invalid value for upper bound.");
-                    convertSucceeded_ = false;
+                    convertSucceeded = false;
                 }
                 else
                 {
@@ -910,18 +905,18 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 if (float.IsNaN(step))
                 {
                     Logging.WriteDebug("Invalid value for steo.");
-                    convertSucceeded_ = false;
+                    convertSucceeded = false;
                 }
                 else
                 {
                     Logging.WriteDebug("Step: {0}", step);
                 }
                 // The sanity check runs only when all three values are numbers.
-                if (convertSucceeded_)
+                if (convertSucceeded)
                 {
-                    convertSucceeded_ &= UtilityFunctions.IsSane(availableRange, true);
+                    convertSucceeded &= UtilityFunctions.IsSane(availableRange, true);
                 }
-                if (convertSucceeded_)
+                if (convertSucceeded)
                 {
                     Logging.WriteDebug("{0} converted to value range:", capabilityName);
                     Logging.WriteDebug("Minimum {0}, Maximum {1}, Step {2}", minimum, maximum, step);
@@ -930,7 +925,6 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 {
                     Logging.WriteDebug("Conversion failed.");
                 }
-                convertSucceeded = convertSucceeded_;
             }
             catch (Exception ex)
             {
@@ -948,7 +942,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
         /// <param name="maxNumberOfEntries">Maximum number of entries.</param>
         private float[] GetCapabilityAsFloatArray(DeviceCapability capability, int maxNumberOfEntries = 512)
         {
-            float[] value = value = Array.Empty<float>();
+            float[] value = Array.Empty<float>();
             // A limit of zero means no reduction, and a negative limit returns the empty array at
             // once.
             if (capability == null || maxNumberOfEntries < 0) return value;
@@ -993,8 +987,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
             Logging.WriteDebug("Trying to convert...");
             try
             {
-                bool convertSucceeded = false;
-                Range<float> range = GetCapabilityAsRange(capability, out convertSucceeded);
+                Range<float> range = GetCapabilityAsRange(capability, out bool convertSucceeded);
                 if (!convertSucceeded) return value;
                 float step = range.StepSize;
                 // Counts the values in the range, both ends included. For example, min 0, max 100
@@ -2476,7 +2469,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                 DeviceCapability c = selected.Capabilities.Find(DeviceCapabilityId.IAutoDiscardBlankPages);
                 // Only written when the capability can be set. Otherwise the software filter
                 // applied to acquired images handles blank pages.
-                if (c != null && c.UsageMode.HasFlag((Vintasoft.WpfTwain.DeviceCapabilityUsageMode.Set)))
+                if (c != null && c.UsageMode.HasFlag(Vintasoft.WpfTwain.DeviceCapabilityUsageMode.Set))
                 {
                     c.SetValue(filterBlankPages ? TWBP_AUTO : TWBP_DISABLE);
                 }
@@ -2701,7 +2694,7 @@ namespace MelnoTec.Scanning.ScanConnect.Twain
                                 index < deviceOptions.Twain_ThresholdValues.Length)
                             {
                                 ++index;
-                            };
+                            }
                             selected.BitDepthReductionMode = BitDepthReductionMode.Threshold;
                             selected.Threshold = deviceOptions.Twain_ThresholdValues[index];
                             Logging.WriteDebug("Current threshold: {0}", selected.Threshold);
